@@ -1,0 +1,9 @@
+using System.Windows;
+
+namespace CytaNia.TriggerPicker
+{
+    /// <summary>
+    /// Three selectable color themes.
+    /// </summary>
+    public enum AppTheme { Light, Dark, HighContrast }
+}
