@@ -13,7 +13,7 @@ public sealed record LicenseState(LicenseKind Kind, int TrialDaysLeft, string? M
 
         // Any result other than Active becomes TrialExpired with no days left and dictation
         // blocked.
-        return evaluation.Kind == TrialEvaluationKind.Active
+        return evaluation.Kind == TrialStatusKind.Active
             ? new LicenseState(LicenseKind.Trial, evaluation.DaysLeft, null)
             : new LicenseState(LicenseKind.TrialExpired, 0, null, false);
     }
