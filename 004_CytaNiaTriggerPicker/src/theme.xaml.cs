@@ -5,5 +5,5 @@ namespace CytaNia.TriggerPicker
     /// <summary>
     /// Three selectable color themes.
     /// </summary>
-    public enum AppTheme { Light, Dark, HighContrast }
+    public enum AppTheme { Light, Dark, HighContrast, System }
 }
