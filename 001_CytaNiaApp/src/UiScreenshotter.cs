@@ -45,6 +45,8 @@ public static class UiScreenshotter
             Capture(outputDirectory, $"pill-{state.ToString().ToLowerInvariant()}", () =>
             {
                 var pill = new PillWindow(App.Current.Settings);
+                // Done only restyles a badge that is already showing.
+                if (state == SessionVisualState.Done) pill.SetState(SessionVisualState.Writing, null);
                 pill.SetState(state, null);
                 return pill;
             });
