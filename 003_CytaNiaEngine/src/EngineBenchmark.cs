@@ -7,7 +7,7 @@ public static class EngineBenchmark
     {
         try {
             WhisperRuntime.Initialize();
-            using var factory = WhisperRuntime.CreateFactory(modelPath);
+            using var factory = WhisperRuntime.CreateFactory(modelPath, true);
             // Threads are processor count minus two, held between 2 and 8.
             using var decoder = new UtteranceDecoder(factory, "en", null, Math.Clamp(Environment.ProcessorCount-2, 2, 8));
             // Half a second of silence is decoded first so one-time warm-up cost stays out of the

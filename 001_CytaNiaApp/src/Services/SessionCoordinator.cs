@@ -275,10 +275,10 @@ public sealed class SessionCoordinator : IDisposable
             ModelPath: modelPath,
             VadModelPath: DataPaths.VadModelFile,
             Language: launchSettings.Language,
-            InitialPrompt: launchSettings.PromptBias,
-            MicrophoneDeviceNumber: launchSettings.MicrophoneDeviceNumber,
+            PromptBias: launchSettings.PromptBias,
+            MicDeviceNumber: launchSettings.MicrophoneDeviceNumber,
             MaxSessionSeconds: launchSettings.MaxSessionSeconds,
-            Runtime: backend.Runtime,
+            ForcedBackend: backend.Runtime,
             UseGpu: backend.UseGpu,
             GpuDevice: backend.GpuDevice);
 
@@ -472,7 +472,7 @@ public sealed class SessionCoordinator : IDisposable
             PublishState(SessionVisualState.Starting, _target.FriendlyAppName);
             // StartSession runs on the thread pool, so a slow microphone open does not block the
             // trigger thread.
-            await Task.Run(() => engine.StartSession(playStartSound: true)).ConfigureAwait(false);
+            await Task.Run(() => engine.StartSession(attachMicrophone: true)).ConfigureAwait(false);
             // The microphone ignores the start chime plus 60 ms, so the cue sound is not
             // transcribed. For example, a 300 ms chime mutes capture for 360 ms. This is skipped
             // when sounds are off or the volume is effectively zero.

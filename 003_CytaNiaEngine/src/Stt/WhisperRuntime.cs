@@ -52,7 +52,7 @@ public static class WhisperRuntime
             // no effect.
             RuntimeOptions.RuntimeLibraryOrder = order;
 
-            _logHandle = LogProvider.AddLogger((_, message) =>
+            _logHandle = LogProvider.AddLogger((level, message) =>
             {
                 if (string.IsNullOrWhiteSpace(message))
                 {
