@@ -18,18 +18,19 @@ public sealed class DictionaryEntry
 public sealed class PersonalDictionary
 {
     private readonly List<DictionaryEntry> _entries;
-    private readonly List<(Regex Pattern, string Replacement)> _replacements;
+    private readonly Dictionary<string, string> _replacements = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Regex? _spokenForms;
 
     public PersonalDictionary(List<DictionaryEntry>? entries)
     {
         _entries = entries?.Where(e => !string.IsNullOrWhiteSpace(e.Term)).ToList() ?? new List<DictionaryEntry>();
-        // Longest spoken form first, so "New York City" wins over "New York".
-        _replacements = _entries
-            .Where(e => e.Replacement is not null)
-            .OrderByDescending(e => e.Term.Trim().Length)
-            .Select(e => (new Regex(@"(?<!\w)" + Regex.Escape(e.Term.Trim()) + @"(?!\w)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant),
-                e.Replacement!))
-            .ToList();
+        foreach (var entry in _entries.Where(e => e.Replacement is not null))
+            _replacements.TryAdd(entry.Term.Trim(), entry.Replacement!);
+        // One pass with the longest spoken form first, so "New York City" wins over "New York" and
+        // replaced text is never matched again.
+        if (_replacements.Count > 0)
+            _spokenForms = new Regex(@"(?<!\w)(?:" + string.Join('|', _replacements.Keys.OrderByDescending(k => k.Length).Select(Regex.Escape)) + @")(?!\w)",
+                RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
     }
 
     /// <summary>
@@ -55,9 +56,7 @@ public sealed class PersonalDictionary
     /// <summary>Replaces whole-word, case-insensitive occurrences of each spoken form.</summary>
     public string ApplyReplacements(string text)
     {
-        if (string.IsNullOrEmpty(text)) return text;
-        foreach (var (pattern, replacement) in _replacements)
-            text = pattern.Replace(text, _ => replacement);
-        return text;
+        if (string.IsNullOrEmpty(text) || _spokenForms is null) return text;
+        return _spokenForms.Replace(text, m => _replacements.TryGetValue(m.Value, out var written) ? written : m.Value);
     }
 }
