@@ -8,7 +8,7 @@ namespace CytaNia.Core.Licensing;
 /// </summary>
 public sealed class EntitlementService
 {
-    public const string TrialEndedMessage = "Your free trial has ended. Open CytaNia to activate a license and keep dictating.";
+    private const string TrialEndedMessage = "Your free trial has ended. Open CytaNia to activate a license and keep dictating.";
 
     public LicenseState Evaluate(AppSettings settings, LicenseVerificationResult verification)
     {
