@@ -9,7 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using CytaNia.App.Services;
 using CytaNia.App.Services.Licensing;
 using CytaNia.App.Services.Models;
@@ -727,6 +727,7 @@ public partial class App : System.Windows.Application
     private void CreateTray()
     {
         _tray = new TaskbarIcon { ToolTipText = "CytaNia — ready", ContextMenu = BuildTrayMenu() };
+        _tray.ForceCreate(false);
         UpdateTrayIcon(SessionVisualState.Idle);
         _tray.TrayLeftMouseUp += (_, _) => ShowHome();
     }

@@ -21,7 +21,8 @@ public static class Program
     public static void Main(string[] args)
     {
         var testRoot = LaunchIsolation.ResolveDataRoot(args);
-        var runtimeSuffix = string.Empty;
+        // The --delivertest sink window runs beside the instance that started it, under its own name.
+        var runtimeSuffix = args.Contains("--sinkwindow") ? ".sink" : string.Empty;
         if (testRoot != null)
         {
             // Validate and redirect persistence before services touch config.

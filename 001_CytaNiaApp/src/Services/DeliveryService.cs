@@ -165,7 +165,7 @@ public sealed class DeliverySession
                         _recoveryId,
                         _target.FriendlyAppName,
                         _terminalSafetyText,
-                        containsPasteFallback: true) ?? false;
+                        pasteWasDispatched: true) ?? false;
                     Trace(safetySaved ? "clipboard-paste-safety-saved" : "clipboard-paste-clipboard-only",
                         DeliveryStatus.PasteDispatched, payload.Length);
                     return new DeliveryReceipt(DeliveryStatus.PasteDispatched, payload,
@@ -183,7 +183,7 @@ public sealed class DeliverySession
             // it ahead of new text.
             _backlog = payload;
             var manualSafetySaved = _recoveryJournal?.TryUpsert(
-                _recoveryId, _target.FriendlyAppName, RecoveryText(payload), containsPasteFallback: false) ?? false;
+                _recoveryId, _target.FriendlyAppName, RecoveryText(payload), pasteWasDispatched: false) ?? false;
             Trace("clipboard-manual-recovery", DeliveryStatus.BufferedOnClipboard, payload.Length);
             return new DeliveryReceipt(DeliveryStatus.BufferedOnClipboard, payload,
                 manualSafetySaved

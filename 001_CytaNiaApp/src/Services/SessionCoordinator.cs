@@ -119,7 +119,7 @@ public sealed class SessionCoordinator : IDisposable
         _dictionary = new PersonalDictionary(settings.Dictionary);
 
         _delivery = new DeliveryService(
-            getMessageWindow: () => _triggers.MessageWindowHandle,
+            clipboardOwner: () => _triggers.MessageWindowHandle,
             recoveryJournal: new PendingDeliveryJournal(DataPaths.PendingDeliveryFile));
 
         // The activation mode is read from the current settings on every edge, so ApplySettings
