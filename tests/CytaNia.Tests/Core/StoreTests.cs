@@ -125,6 +125,8 @@ public class HistoryStoreTests : TempFolderTest
         Assert.Equal((2, 0, true), (result.DeletedFileCount, result.RemainingFileCount, result.Completed));
         Assert.Empty(store.Recent(10));
         Assert.True(new HistoryStore(PathOf("missing")).Clear().Completed);
+        File.WriteAllText(PathOf("not-a-folder"), "");
+        Assert.ThrowsAny<IOException>(() => new HistoryStore(PathOf("not-a-folder")).Append("App", "lost", 1));
     }
 }
 
