@@ -58,7 +58,7 @@ public sealed class LicenseTokenStore
     /// Verifies a signed token received from the licence server and, only when it is valid for this
     /// computer, writes it as the licence file. Returns the verification either way.
     /// </summary>
-    public LicenseVerificationResult Store(string signedTokenJson)
+    public LicenseVerificationResult TryStore(string signedTokenJson)
     {
         var result = Verify(signedTokenJson);
         if (!result.IsValid) return result;

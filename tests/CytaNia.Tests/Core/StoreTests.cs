@@ -186,7 +186,7 @@ public class LicensingTests : TempFolderTest
         Assert.Equal(LicenseVerificationStatus.Invalid, store.LoadVerified().Status);
 
         File.Delete(path);
-        Assert.Equal(LicenseVerificationStatus.Invalid, store.Store(forged).Status);
+        Assert.Equal(LicenseVerificationStatus.Invalid, store.TryStore(forged).Status);
         Assert.False(File.Exists(path));
         Assert.ThrowsAny<ArgumentException>(() => new LicenseVerifier(Convert.ToBase64String(new byte[16])));
     }
