@@ -125,6 +125,8 @@ public class HistoryStoreTests : TempFolderTest
         Assert.Equal((2, 0, true), (result.DeletedFileCount, result.RemainingFileCount, result.Completed));
         Assert.Empty(store.Recent(10));
         Assert.True(new HistoryStore(PathOf("missing")).Clear().Completed);
+        File.WriteAllText(PathOf("not-a-folder"), "");
+        Assert.ThrowsAny<IOException>(() => new HistoryStore(PathOf("not-a-folder")).Append("App", "lost", 1));
     }
 }
 
@@ -184,7 +186,7 @@ public class LicensingTests : TempFolderTest
         Assert.Equal(LicenseVerificationStatus.Invalid, store.LoadVerified().Status);
 
         File.Delete(path);
-        Assert.Equal(LicenseVerificationStatus.Invalid, store.Store(forged).Status);
+        Assert.Equal(LicenseVerificationStatus.Invalid, store.TryStore(forged).Status);
         Assert.False(File.Exists(path));
         Assert.ThrowsAny<ArgumentException>(() => new LicenseVerifier(Convert.ToBase64String(new byte[16])));
     }
