@@ -41,7 +41,7 @@ public sealed class LicenseActivationClient
             if (!response.IsSuccessStatusCode)
                 return Refused(response.StatusCode);
             var body = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
-            var stored = _store.Store(body);
+            var stored = _store.TryStore(body);
             return stored.IsValid
                 ? new(LicenseActivationOutcome.Success, "CytaNia is activated.", stored.Token)
                 : new(LicenseActivationOutcome.InvalidResponse, "The license service sent a license that could not be verified. Try again later.");
