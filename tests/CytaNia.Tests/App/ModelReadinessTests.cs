@@ -49,10 +49,10 @@ public sealed class ModelReadinessTests
     }
 
     [Fact]
-    public async Task ModelMissingFromTheManifest_IsUnavailable_AndAMissingVadModelFails()
+    public async Task ModelMissingFromTheManifest_IsUnavailable_AndAMissingVadModelFailsUnlessBundled()
     {
         using var server = ModelServer("ggml-some-other-model.bin");
-        var (_, readiness) = Coordinator(server);
+        var (models, readiness) = Coordinator(server);
 
         Assert.Equal(ModelReadinessPhase.Unavailable, (await readiness.EnsureReadyAsync(ModelTier.MediumEN)).Phase);
 
@@ -60,6 +60,20 @@ public sealed class ModelReadinessTests
         var failed = await readiness.EnsureReadyAsync(ModelTier.MediumEN);
         Assert.Equal(ModelReadinessPhase.Failed, failed.Phase);
         Assert.Contains("Reinstall", failed.Message);
+
+        // The bundled copy beside the program is put in place instead.
+        var bundled = Path.Combine(AppContext.BaseDirectory, "Assets", "Models", Path.GetFileName(DataPaths.VadModelFile));
+        Directory.CreateDirectory(Path.GetDirectoryName(bundled)!);
+        File.WriteAllBytes(bundled, [7, 7]);
+        try
+        {
+            Assert.True(models.EnsureVadModel());
+            Assert.Equal([7, 7], File.ReadAllBytes(DataPaths.VadModelFile));
+        }
+        finally
+        {
+            File.Delete(bundled);
+        }
     }
 
     [Fact]

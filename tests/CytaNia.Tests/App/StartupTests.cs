@@ -2,7 +2,7 @@ using CytaNia.App.Services.Startup;
 
 namespace CytaNia.Tests.App;
 
-public sealed class StartupCoordinatorTests
+public sealed class StartupTests
 {
     [Fact]
     public async Task RunsStepsInOrder_StartsOptionalStepsWithoutWaiting_AndCollectsTheirFailures()
@@ -19,7 +19,7 @@ public sealed class StartupCoordinatorTests
         var seen = new List<StartupSnapshot>();
         startup.Changed += seen.Add;
 
-        var outcome = await startup.RunAsync();
+        var outcome = await startup.RunAsync().WaitAsync(TimeSpan.FromSeconds(10));
 
         Assert.Equal(StartupStatus.Completed, outcome.Status);
         Assert.Equal([StartupPhase.Paths, StartupPhase.Telemetry, StartupPhase.Updates, StartupPhase.Settings], ran);
