@@ -78,6 +78,18 @@ public sealed class EnginePartsTests
         Assert.Equal(expected, SeamDeduplicator.RemoveForcedOverlap(previous, next, forcedOverlap));
     }
 
+    [Theory]
+    [InlineData(null, null, true, null)]
+    [InlineData("Auto", null, true, null)]
+    [InlineData("Cpu", "Cpu", false, null)]
+    [InlineData("Vulkan", "Vulkan", true, null)]
+    [InlineData("Vulkan:1", "Vulkan", true, 1)]
+    public void EngineBackendPreference_DecidesRuntimeGpuAndDeviceTogether(
+        string? stored, string? runtime, bool useGpu, int? device)
+    {
+        Assert.Equal(new EngineBackendPreference(runtime, useGpu, device), EngineBackendPreference.Parse(stored));
+    }
+
     [Fact]
     public void FloatRing_GrowsToItsMaximum_ThenOverwritesTheOldest_AndClipsReads()
     {
