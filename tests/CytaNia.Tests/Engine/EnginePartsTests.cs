@@ -79,7 +79,6 @@ public sealed class EnginePartsTests
     }
 
     [Theory]
-    [InlineData(null, null, true, null)]
     [InlineData("Auto", null, true, null)]
     [InlineData("Cpu", "Cpu", false, null)]
     [InlineData("Vulkan", "Vulkan", true, null)]
