@@ -4,6 +4,7 @@ using CytaNia.App.Controls;
 using CytaNia.App.Services;
 using CytaNia.App.Services.Models;
 using CytaNia.Core.Licensing;
+using CytaNia.Core.Models;
 using CytaNia.Core.Session;
 using CytaNia.Core.Settings;
 using CytaNia.Engine.Audio;
@@ -102,8 +103,8 @@ public partial class SettingsWindow : Window
         }
         SelectByTag(LanguagePicker, settings.Language);
 
-        TierPicker.ItemsSource = Enum.GetValues<ModelTier>();
-        TierPicker.SelectedItem = settings.Tier;
+        TierPicker.ItemsSource = ModelCatalog.All;
+        TierPicker.SelectedItem = ModelCatalog.All.FirstOrDefault(model => model.Tier == settings.Tier);
         ShowModel(App.Current.ModelReadiness.Current);
 
         BadgeVisibleCheck.IsChecked = settings.Overlay.ShowWhileListening;
@@ -339,9 +340,17 @@ public partial class SettingsWindow : Window
         RuntimeText.Text = App.Current.Session.RuntimeDescription ?? "";
     }
 
+    private void OnTierChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (TierPicker.SelectedItem is not ModelInfo model) return;
+        TierSizeText.Text = File.Exists(App.Current.Models.PathFor(model.Tier))
+            ? "Already on this PC."
+            : $"Downloads about {model.ApproxBytes / 1_048_576.0:F0} MB once.";
+    }
+
     private async void OnUseModel(object sender, RoutedEventArgs e)
     {
-        if (TierPicker.SelectedItem is not ModelTier tier) return;
+        if (TierPicker.SelectedItem is not ModelInfo { Tier: var tier }) return;
         _modelCancellation?.Cancel();
         _modelCancellation = new CancellationTokenSource();
         try
