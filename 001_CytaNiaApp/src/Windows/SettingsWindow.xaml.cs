@@ -48,7 +48,8 @@ public partial class SettingsWindow : Window
             _modelCancellation?.Cancel();
             if (!_hooked) return;
             var triggers = App.Current.Triggers;
-            triggers.CancelCapture();
+            // Only a capture this window started is cancelled.
+            if (CaptureCancelButton.Visibility == Visibility.Visible) triggers.CancelCapture();
             triggers.CaptureCandidateAvailable -= OnTriggerCaptured;
             triggers.CaptureProgressChanged -= OnCaptureProgress;
             triggers.CaptureCanceled -= OnCaptureCanceled;
@@ -253,9 +254,11 @@ public partial class SettingsWindow : Window
         ApplyTriggerCandidate(new TriggerBinding { Code = e.Code, ConsentGiven = e.Safety == TriggerSafety.Mouse }, e.Safety);
     }
 
-    // Trigger service events may fire off the UI thread.
-    private void OnTriggerCaptured(TriggerCaptureCandidate candidate) =>
-        Dispatcher.BeginInvoke(() => ApplyTriggerCandidate(candidate.Binding, candidate.Safety));
+    // Trigger service events may fire off the UI thread. A capture another window started is left to it.
+    private void OnTriggerCaptured(TriggerCaptureCandidate candidate) => Dispatcher.BeginInvoke(() =>
+    {
+        if (CaptureCancelButton.Visibility == Visibility.Visible) ApplyTriggerCandidate(candidate.Binding, candidate.Safety);
+    });
 
     private void OnInputObserved(Platform.Input.RawInputEvent input) =>
         Dispatcher.BeginInvoke(() => SettingsTriggerPicker.Observe(input));
@@ -268,6 +271,7 @@ public partial class SettingsWindow : Window
 
     private void OnCaptureCanceled(TriggerCaptureCancelReason reason) => Dispatcher.BeginInvoke(() =>
     {
+        if (CaptureCancelButton.Visibility != Visibility.Visible) return;
         CaptureCancelButton.Visibility = Visibility.Collapsed;
         TriggerHint.Text = reason == TriggerCaptureCancelReason.Timeout
             ? "Nothing was pressed in 20 seconds. No change was made."
