@@ -11,10 +11,7 @@ public sealed class UpdateService
     /// <summary>Points the update feed elsewhere, such as a local folder or server.</summary>
     public const string FeedVariable = "CYTANIA_UPDATE_URL";
 
-    private readonly string _feedUrl;
-
-    public UpdateService(string? feedUrl = null)
-        => _feedUrl = feedUrl ?? ServiceEndpoint.Resolve(FeedVariable, DefaultFeedUrl);
+    private readonly string _feedUrl = ServiceEndpoint.Resolve(FeedVariable, DefaultFeedUrl);
 
     public async Task<UpdateCheckResult> CheckAndStageAsync(CancellationToken cancellationToken = default)
     {
