@@ -340,7 +340,8 @@ public partial class SettingsWindow : Window
         ModelProgress.Visibility = downloading ? Visibility.Visible : Visibility.Collapsed;
         ModelProgress.Value = downloading ? snapshot.BytesDone * 100.0 / snapshot.BytesTotal : 0;
         CancelModelButton.IsEnabled = snapshot.CanCancel;
-        RetryModelButton.IsEnabled = snapshot.CanRetry;
+        // An engine that failed to start after a ready model also needs Retry.
+        RetryModelButton.IsEnabled = snapshot.CanRetry || !App.Current.Session.EngineReady;
         RuntimeText.Text = App.Current.Session.RuntimeDescription ?? "";
     }
 
