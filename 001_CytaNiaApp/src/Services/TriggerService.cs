@@ -263,7 +263,13 @@ public sealed class TriggerService : IDisposable
     {
         var lifecycle = SystemLifecycleMessage.Classify((int)message, wParam);
         if (lifecycle != SystemLifecycleEvent.None)
-            Post(() => SystemLifecycleChanged?.Invoke(lifecycle));
+            Post(() =>
+            {
+                // Releases made on the lock screen never reach the hooks, so keys held then
+                // (Ctrl and Alt of Ctrl+Alt+Del, Win of Win+L) must not stay pressed.
+                lock (_gate) _state.Reset();
+                SystemLifecycleChanged?.Invoke(lifecycle);
+            });
         else if (message == WmDeviceChange && (long)wParam is DeviceArrival or DeviceRemoveComplete && IsAudioCapture(lParam))
             Post(() => InputDevicesChanged?.Invoke());
         return DefWindowProcW(hwnd, message, wParam, lParam);
