@@ -1,8 +1,8 @@
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using CytaNia.Engine.Models;
+using CytaNia.Tests.App;
 
 namespace CytaNia.Tests.Engine;
 
@@ -15,7 +15,7 @@ public sealed class ModelDownloadServiceTests : IDisposable
     private const string FileName = "ggml-test.bin";
     private readonly byte[] _model = RandomNumberGenerator.GetBytes(300_000);
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "cytania-models-" + Guid.NewGuid().ToString("N"));
-    private readonly HttpListener _listener = new();
+    private readonly LocalHttpServer _server;
     private readonly ConcurrentQueue<string> _requests = new();
     private readonly string _base;
     private string _manifestSha;
@@ -23,19 +23,18 @@ public sealed class ModelDownloadServiceTests : IDisposable
     public ModelDownloadServiceTests()
     {
         _manifestSha = Convert.ToHexString(SHA256.HashData(_model)).ToLowerInvariant();
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        _base = $"http://127.0.0.1:{port}/api/models/";
-        _listener.Prefixes.Add(_base);
-        _listener.Start();
-        _ = Task.Run(ServeAsync);
+        _server = new LocalHttpServer(context =>
+        {
+            try { Answer(context); }
+            finally { context.Response.Close(); }
+            return Task.CompletedTask;
+        });
+        _base = _server.BaseUrl + "api/models/";
     }
 
     public void Dispose()
     {
-        _listener.Close();
+        _server.Dispose();
         if (Directory.Exists(_dir)) Directory.Delete(_dir, recursive: true);
     }
 
@@ -114,19 +113,6 @@ public sealed class ModelDownloadServiceTests : IDisposable
     private ModelDownloadService CreateService() =>
         new(_dir, new HttpClient { Timeout = TimeSpan.FromSeconds(20) }, _ => long.MaxValue,
             manifestUrl: _base + "manifest.json", fileUrlBase: _base);
-
-    private async Task ServeAsync()
-    {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext context;
-            try { context = await _listener.GetContextAsync(); }
-            catch (Exception) { return; }
-            try { Answer(context); }
-            catch (Exception) { }
-            finally { context.Response.Close(); }
-        }
-    }
 
     private void Answer(HttpListenerContext context)
     {
