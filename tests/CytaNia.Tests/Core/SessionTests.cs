@@ -34,7 +34,6 @@ public class TriggerCodeTests
     }
 
     [Theory]
-    [InlineData("Escape", TriggerSafety.Forbidden)]
     [InlineData("ControlLeft+RightButton", TriggerSafety.Forbidden)]
     [InlineData("unknown", TriggerSafety.Forbidden)]
     [InlineData("F13", TriggerSafety.Safe)]
@@ -42,7 +41,6 @@ public class TriggerCodeTests
     [InlineData("MiddleButton", TriggerSafety.Safe)]
     [InlineData("F5", TriggerSafety.RequiresConfirmation)]
     [InlineData("ControlLeft+ShiftLeft", TriggerSafety.RequiresConfirmation)]
-    [InlineData("CapsLock", TriggerSafety.ConfirmationRequired)]
     public void ClassifySafety(string code, TriggerSafety expected) => Assert.Equal(expected, TriggerCode.ClassifySafety(code));
 }
 

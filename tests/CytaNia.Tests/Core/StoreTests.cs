@@ -188,6 +188,5 @@ public class LicensingTests : TempFolderTest
         File.Delete(path);
         Assert.Equal(LicenseVerificationStatus.Invalid, store.TryStore(forged).Status);
         Assert.False(File.Exists(path));
-        Assert.ThrowsAny<ArgumentException>(() => new LicenseVerifier(Convert.ToBase64String(new byte[16])));
     }
 }

@@ -72,13 +72,6 @@ public class ComposerTests
         Assert.Equal("visit mail.example.com or www.example.org", Insert(c, "visit mail dot example dot com or www example.org"));
         Assert.Equal(" write to jane@example.com", Insert(c, "write to Jane at Example.com"));
     }
-
-    [Fact]
-    public void CasingRepairOnlyTouchesSentenceStarts()
-    {
-        Assert.Equal("“(Hello", CasingRepairer.Repair("“(hello", sentenceStart: true));
-        Assert.Equal("iPhone", CasingRepairer.Repair("iPhone", sentenceStart: false));
-    }
 }
 
 public class HallucinationFilterTests

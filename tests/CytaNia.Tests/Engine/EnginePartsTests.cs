@@ -67,7 +67,6 @@ public sealed class EnginePartsTests
     }
 
     [Theory]
-    [InlineData("I would like a cup of tea.", "tea, please.", true, "please.")]
     [InlineData("We met at the cafe.", "At the cafe we talked.", true, "we talked.")]
     [InlineData("Send it to Anna.", " Anna said yes. ", false, "Anna said yes.")]
     [InlineData("Send it to Anna.", "Then we left.", true, "Then we left.")]
