@@ -133,14 +133,14 @@ public sealed class HistoryStore
             .ToList();
     }
 
-    /// <summary>An unreadable or foreign file is skipped rather than failing the whole history.</summary>
+    /// <summary>A foreign or damaged file is skipped; one that cannot be read (locked, no access) throws.</summary>
     private static HistoryEntry? TryRead(string path)
     {
         try
         {
             return File.Exists(path) ? JsonSerializer.Deserialize<HistoryEntry>(File.ReadAllBytes(path)) : null;
         }
-        catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException)
+        catch (JsonException)
         {
             return null;
         }

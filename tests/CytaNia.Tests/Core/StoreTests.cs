@@ -108,6 +108,8 @@ public class HistoryStoreTests : TempFolderTest
         Assert.Equal(1, store.Prune(30));
         Assert.Equal(["fresh", "old pinned"], store.Recent(10).Select(e => e.Text));
 
+        using (File.Open(PathOf(oldPinned.Id + ".json"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.ThrowsAny<IOException>(() => store.Unpin(oldPinned.Id));
         store.Unpin(oldPinned.Id);
         Assert.False(store.Recent(10).Single(e => e.Id == oldPinned.Id).Pinned);
         store.Delete(fresh.Id);
