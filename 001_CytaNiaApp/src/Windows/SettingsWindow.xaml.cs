@@ -218,11 +218,6 @@ public partial class SettingsWindow : Window
             var result = await App.Current.Updates.CheckAndStageAsync();
             UpdateStatusText.Text = result.Message;
         }
-        catch (Exception ex)
-        {
-            FileLog.Warn("update check failed: " + ex.Message);
-            UpdateStatusText.Text = "The update check did not complete. Try again later.";
-        }
         finally
         {
             UpdateButton.IsEnabled = true;
@@ -421,12 +416,7 @@ public partial class SettingsWindow : Window
 
     private async void OnActivateLicense(object sender, RoutedEventArgs e)
     {
-        var key = LicenseKeyBox.Text.Trim();
-        if (key.Length == 0)
-        {
-            LicenseMessageText.Text = "Enter your license key.";
-            return;
-        }
+        var key = LicenseKeyBox.Text;
         LicenseActivateButton.IsEnabled = false;
         LicenseMessageText.Text = "Activating…";
         try
