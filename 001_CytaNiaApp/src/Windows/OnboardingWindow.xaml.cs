@@ -16,6 +16,7 @@ namespace CytaNia.App.Windows;
 public partial class OnboardingWindow : Window
 {
     private int _step;
+    private bool _micChanged;
     private readonly StackPanel[] _steps;
     private MicrophoneCapture? _micTest;
     private float _micLevel;
@@ -277,6 +278,7 @@ public partial class OnboardingWindow : Window
     {
         // The step index is clamped so that Back on step 0 or Next past the last step never
         // indexes outside _steps or the headings array.
+        var leftMicStep = _step == 1 && step != 1;
         _step = Math.Clamp(step, 0, _steps.Length - 1);
         for (int i = 0; i < _steps.Length; i++)
             _steps[i].Visibility = i == _step ? Visibility.Visible : Visibility.Collapsed;
@@ -316,6 +318,10 @@ public partial class OnboardingWindow : Window
         }
 
         if (_step == 1) StartMicTest(); else StopMicTest();
+        // A running engine fixed its microphone when it was built, so a changed choice is handed
+        // on as the step is left. An engine built later reads the setting itself.
+        if (leftMicStep && _micChanged && _engineReady && !App.Current.AcceptanceFixtures)
+            _ = ApplyMicToEngineAsync();
         if (_step == 2) EnsureTriggerHooks();
         // The talk button stays disabled on the microphone and talk-button steps, so pressing it
         // while choosing does not start dictation. From the practice step on, it is live.
@@ -575,7 +581,16 @@ public partial class OnboardingWindow : Window
         if (_micTest is null)
             return;
         App.Current.Settings.MicrophoneDeviceNumber = device;
+        _micChanged = true;
         RestartMicCapture(device);
+    }
+
+    private async Task ApplyMicToEngineAsync()
+    {
+        _micChanged = false;
+        var settings = App.Current.Settings;
+        var (success, error) = await App.Current.TryApplyEngineInputSettingsAsync(settings.MicrophoneDeviceNumber, settings.Language);
+        if (!success) FileLog.Warn("onboarding microphone not applied: " + error);
     }
 
     private void StopMicTest()

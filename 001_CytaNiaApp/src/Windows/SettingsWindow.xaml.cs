@@ -145,7 +145,10 @@ public partial class SettingsWindow : Window
         settings.Overlay.ShowLivePreview = BadgePreviewCheck.IsChecked == true;
         if (BadgeSizePicker.SelectedItem is OverlaySize size) settings.Overlay.Size = size;
         settings.Overlay.CustomScale = BadgeScaleSlider.Value;
-        if (BadgePlacementPicker.SelectedItem is OverlayPlacement placement) settings.Overlay.Placement = placement;
+        // The picker is read only when it changed itself: a drag saves a Custom placement the
+        // picker does not show, and any other option change would otherwise undo it.
+        if (ReferenceEquals(sender, BadgePlacementPicker) && BadgePlacementPicker.SelectedItem is OverlayPlacement placement)
+            settings.Overlay.Placement = placement;
         settings.Sounds.Enabled = SoundsCheck.IsChecked == true;
         settings.Sounds.Volume = VolumeSlider.Value;
         settings.History.Enabled = HistoryEnabledCheck.IsChecked == true;
