@@ -90,10 +90,7 @@ public partial class HomeWindow : Window
             // False when the box lacks focus, so the session delivers the text elsewhere.
             if (!PracticeBox.IsKeyboardFocusWithin)
                 return false;
-            var caret = PracticeBox.CaretIndex;
-            PracticeBox.Text = PracticeBox.Text.Insert(caret, text);
-            PracticeBox.CaretIndex = caret + text.Length;
-            PracticeBox.ScrollToEnd();
+            OnboardingWindow.InsertAtCaret(PracticeBox, text);
             return true;
         }, Dispatcher);
     }

@@ -243,6 +243,15 @@ public partial class OnboardingWindow : Window
 
     // ----- the "try it" text box ----------------------------------------
 
+    /// <summary>Puts dictated text at the caret of a practice box and keeps it in view.</summary>
+    internal static void InsertAtCaret(System.Windows.Controls.TextBox box, string text)
+    {
+        var caret = box.CaretIndex;
+        box.Text = box.Text.Insert(caret, text);
+        box.CaretIndex = caret + text.Length;
+        box.ScrollToEnd();
+    }
+
     private void WireTryBox()
     {
         var hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
@@ -255,10 +264,7 @@ public partial class OnboardingWindow : Window
             // text elsewhere instead of dropping it.
             if (!OnboardTryBox.IsKeyboardFocusWithin)
                 return false;
-            var caret = OnboardTryBox.CaretIndex;
-            OnboardTryBox.Text = OnboardTryBox.Text.Insert(caret, text);
-            OnboardTryBox.CaretIndex = caret + text.Length;
-            OnboardTryBox.ScrollToEnd();
+            InsertAtCaret(OnboardTryBox, text);
             // The practice counts as a success only after more than four non-blank characters have
             // arrived. _celebrated keeps the success banner from being set up twice.
             if (!_celebrated && OnboardTryBox.Text.Trim().Length > 4)
@@ -427,6 +433,15 @@ public partial class OnboardingWindow : Window
         Dispatcher.BeginInvoke(() => ApplyTriggerCandidate(candidate.Binding, candidate.Safety));
     }
 
+    /// <summary>Asks before an input that other apps still receive becomes the talk button.</summary>
+    internal static bool ConfirmTalkButton(Window owner, string code) =>
+        MessageBox.Show(
+            owner,
+            $"Use {TriggerCode.Describe(code)} as your talk button?\n\nOther apps still receive this input, so an ordinary typing key can also type or activate something.",
+            "Confirm talk button",
+            MessageBoxButton.YesNo,
+            MessageBoxImage.Warning) == MessageBoxResult.Yes;
+
     private void ApplyTriggerCandidate(TriggerBinding captured, TriggerSafety safety)
     {
         // A reserved input is refused, and the radio buttons are reset to the binding that was
@@ -440,13 +455,7 @@ public partial class OnboardingWindow : Window
         }
         if (safety == TriggerSafety.ConfirmationRequired)
         {
-            var answer = MessageBox.Show(
-                this,
-                $"Use {TriggerCode.Describe(captured.Code)} as your talk button?\n\nOther apps still receive this input, so an ordinary typing key can also type or activate something.",
-                "Confirm talk button",
-                MessageBoxButton.YesNo,
-                MessageBoxImage.Warning);
-            if (answer != MessageBoxResult.Yes)
+            if (!ConfirmTalkButton(this, captured.Code))
             {
                 CustomTriggerHint.Text = "No change made. Pick another control when you are ready.";
                 SyncTriggerChoice();

@@ -289,13 +289,7 @@ public partial class SettingsWindow : Window
         }
         if (safety == TriggerSafety.ConfirmationRequired)
         {
-            var answer = MessageBox.Show(
-                this,
-                $"Use {TriggerCode.Describe(captured.Code)} as your talk button?\n\nOther apps still receive this input, so an ordinary typing key can also type or activate something.",
-                "Confirm talk button",
-                MessageBoxButton.YesNo,
-                MessageBoxImage.Warning);
-            if (answer != MessageBoxResult.Yes)
+            if (!OnboardingWindow.ConfirmTalkButton(this, captured.Code))
             {
                 TriggerHint.Text = "No change made. Pick another control when you are ready.";
                 SettingsTriggerPicker.ShowCode(app.Settings.Trigger.Code);
