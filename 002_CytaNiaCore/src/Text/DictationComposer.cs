@@ -68,8 +68,9 @@ public sealed class DictationComposer
                                 // Nothing dictated this utterance: undo the last dictation insertion.
                                 var last = _insertionLengths[^1];
                                 // Undo is capped at MaxScratchChars, so an insertion longer than
-                                // 4000 characters is only partly removed.
-                                scratchChars = System.Math.Min(last, MaxScratchChars);
+                                // 4000 characters is only partly removed. A second scratch in the
+                                // same utterance undoes the insertion before it too.
+                                scratchChars += System.Math.Min(last, MaxScratchChars);
                                 _insertionLengths.RemoveAt(_insertionLengths.Count - 1);
                                 didScratch = true;
                                 // After undoing into the document the preceding character is

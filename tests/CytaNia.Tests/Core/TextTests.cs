@@ -47,6 +47,10 @@ public class ComposerTests
         Assert.Equal((" Right words".Length, ""), (undo.CharsToErase, undo.TextToInsert));
         Assert.Equal("first part.".Length, c.Compose("scratch that").CharsToErase);
         Assert.Equal(0, c.Compose("scratch that").CharsToErase);
+
+        // Each scratch in one utterance undoes one earlier insertion.
+        var both = Insert(c, "one.") + Insert(c, "two.");
+        Assert.Equal(both.Length, c.Compose("scratch that scratch that").CharsToErase);
     }
 
     [Fact]
