@@ -695,6 +695,9 @@ public sealed class DictationEngine : IDisposable
                 return;
             }
             text = SeamDeduplicator.RemoveForcedOverlap(_lastCommittedText, result.Text, job.ForcedOverlap);
+            // The utterance's preview is committed now, so it must not be offered as recovery
+            // text.
+            _lastStablePreview = string.Empty;
             if (text.Length > 0)
             {
                 _lastCommittedText = text;

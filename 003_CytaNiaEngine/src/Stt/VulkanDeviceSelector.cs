@@ -138,10 +138,10 @@ public static class VulkanDeviceSelector
                     // deviceType sits after four 32-bit fields: 4 * 4 = byte offset 16, and the
                     // name follows at 20.
                     var deviceType = (VulkanDeviceType)(uint)Marshal.ReadInt32(properties, 16);
-                    // The name is read as at most 256 bytes, and trailing NULs are trimmed because
-                    // the fixed buffer pads them.
+                    // The name is read as at most 256 bytes and cut at its first NUL, because the
+                    // reused buffer keeps a longer earlier name's bytes after it.
                     var name = Marshal.PtrToStringUTF8(properties + 20, 256) ?? string.Empty;
-                    name = name.TrimEnd('\0').Trim();
+                    name = name.Split('\0')[0].Trim();
 
                     // Index is the enumeration position, the same numbering that GpuDevice takes.
                     devices.Add(new VulkanDevice(i, string.IsNullOrWhiteSpace(name) ? $"Vulkan device {i}" : name, deviceType));

@@ -144,7 +144,8 @@ public static class WhisperRuntime
                     continue;
                 }
 
-                runtimeName = ExtractDeviceName(line);
+                // The name follows the matched phrase, not a logger prefix before it.
+                runtimeName = ExtractDeviceName(line[index..]);
                 if (runtimeName is not null)
                 {
                     break;
