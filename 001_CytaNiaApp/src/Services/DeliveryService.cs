@@ -288,10 +288,10 @@ public sealed class OwnAppSinkRegistry
 
             var operation = entry.Dispatcher.InvokeAsync(() => entry.Sink(text), DispatcherPriority.Send);
             // The worker waits at most 250 ms for the UI thread, then abandons the insert and
-            // reports Unavailable.
-            if (!operation.Task.Wait(TimeSpan.FromMilliseconds(250)))
+            // reports Unavailable. An insert the UI thread has already begun cannot be aborted, so
+            // its result is awaited instead.
+            if (!operation.Task.Wait(TimeSpan.FromMilliseconds(250)) && operation.Abort())
             {
-                operation.Abort();
                 return OwnAppInsertResult.Unavailable;
             }
 

@@ -20,9 +20,18 @@ public sealed class PendingDeliveryJournal
 
     public IReadOnlyList<PendingDeliveryItem> ReadAll()
     {
-        lock (_gate)
+        try
         {
-            return ReadValidLocked();
+            lock (_gate)
+            {
+                return ReadValidLocked();
+            }
+        }
+        catch (Exception ex)
+        {
+            // A journal that cannot be read just now lists nothing; it stays on disk untouched.
+            FileLog.Error("pending delivery journal read failed", ex);
+            return Array.Empty<PendingDeliveryItem>();
         }
     }
 
@@ -101,19 +110,16 @@ public sealed class PendingDeliveryJournal
             SortOldestFirst(items);
             return items;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not IOException and not UnauthorizedAccessException)
         {
             // Preserve the damaged file once so a user can still inspect it manually, then start from a
             // bounded valid state. Never copy damaged bytes into logs: they may contain text.
-            try
-            {
-                // The second-resolution UTC suffix names the quarantine copy; with overwrite
-                // false, a second failure in the same second leaves the file in place and the
-                // empty list is still returned.
-                var quarantine = _path + ".corrupt-" + DateTimeOffset.UtcNow.ToString("yyyyMMddHHmmss");
-                File.Move(_path, quarantine, overwrite: false);
-            }
-            catch (Exception) { }
+            // A file that cannot be read just now, or cannot be moved aside, stays in place and the
+            // exception reaches the caller, so no write replaces the entries it holds.
+            // The second-resolution UTC suffix names the quarantine copy; with overwrite false, a
+            // second failure in the same second leaves the file in place.
+            var quarantine = _path + ".corrupt-" + DateTimeOffset.UtcNow.ToString("yyyyMMddHHmmss");
+            File.Move(_path, quarantine, overwrite: false);
             FileLog.Warn("pending delivery journal was unreadable: " + ex.GetType().Name);
             return new List<PendingDeliveryItem>();
         }

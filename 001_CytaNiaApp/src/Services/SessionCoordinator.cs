@@ -597,6 +597,9 @@ public sealed class SessionCoordinator : IDisposable
             var message = finalReceipt.Message;
             if (message is { Length: > 0 })
                 RaiseSafely(Faulted, finalReceipt.Message, "faulted");
+            // Text left on the clipboard or in recovery ends the session in Error, not Done.
+            if (finalReceipt.Status is DeliveryStatus.BufferedOnClipboard or DeliveryStatus.BlockedOnClipboard or DeliveryStatus.Failed)
+                lock (_gate) _terminalErrorDuringStop = true;
         }
         // Engine swaps and rebuilds are skipped during shutdown, because disposal is handled by
         // the shutdown sequence.
@@ -724,8 +727,9 @@ public sealed class SessionCoordinator : IDisposable
                         (long)utterance.AudioDuration.TotalMilliseconds));
 
                 // The session is recreated lazily for commits that arrive after stop cleared it.
-                _deliverySession ??= _delivery.BeginSession(target);
-                var receipt = _deliverySession.Deliver(result.TextToInsert);
+                // A local keeps the session if stop clears the field meanwhile.
+                var session = _deliverySession ??= _delivery.BeginSession(target);
+                var receipt = session.Deliver(result.TextToInsert);
                 if (!receipt.WasDispatched)
                 {
                     var message = receipt.Message;

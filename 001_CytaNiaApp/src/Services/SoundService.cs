@@ -46,8 +46,9 @@ public sealed class SoundService : IDisposable
             // for it.
             var info = Application.GetResourceStream(new Uri($"pack://application:,,,/Assets/Sounds/{fileName}"));
             if (info is null) return;
+            using var stream = info.Stream;
             using var ms = new MemoryStream();
-            info.Stream.CopyTo(ms);
+            stream.CopyTo(ms);
             _wavs[sound] = ms.ToArray();
         }
         catch (Exception exception)

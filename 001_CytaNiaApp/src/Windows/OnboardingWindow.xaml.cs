@@ -166,7 +166,8 @@ public partial class OnboardingWindow : Window
             {
                 _downloadFailed = true;
                 TryGateText.Text = snapshot.Message;
-                NextButton.Content = "Try again";
+                // On an earlier step Next still advances; ShowStep offers the retry on step 3.
+                if (_step == 3) NextButton.Content = "Try again";
                 UpdateNextEnabled();
                 return;
             }
@@ -180,7 +181,7 @@ public partial class OnboardingWindow : Window
             // Only IOException messages are shown to the user. Any other exception is logged and
             // replaced with a fixed retry hint.
             TryGateText.Text = ex is IOException ? ex.Message : "We couldn't prepare your voice model. Check your connection, then choose Try again.";
-            NextButton.Content = "Try again";
+            if (_step == 3) NextButton.Content = "Try again";
             UpdateNextEnabled();
         }
     }

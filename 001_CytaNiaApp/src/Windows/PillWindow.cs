@@ -59,8 +59,9 @@ public partial class PillWindow : Window
         {
             _handle = new System.Windows.Interop.WindowInteropHelper(this).Handle;
             // The handle only exists after SourceInitialized, so the no-activate style is applied
-            // here and not in the constructor.
-            SetInteractive(false);
+            // here and not in the constructor; placement mode opened before the first show stays
+            // activatable.
+            SetInteractive(_placementMode);
         };
         RefreshSettings();
     }
@@ -190,6 +191,8 @@ public partial class PillWindow : Window
                 ApplyContentVisibility();
                 ReanchorAfterLayout(CurrentNativeRect());
                 _hideTimer.Stop();
+                // An error shown earlier may have left the longer interval.
+                _hideTimer.Interval = TimeSpan.FromMilliseconds(900);
                 _hideTimer.Start();
                 break;
             case SessionVisualState.Error:

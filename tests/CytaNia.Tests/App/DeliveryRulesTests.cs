@@ -47,6 +47,12 @@ public sealed class DeliveryRulesTests
         Assert.Single(Directory.GetFiles(root, "pending-delivery.json.corrupt-*"));
         Assert.True(journal.TryUpsert("d", "app", "after corruption"));
         Assert.Single(journal.ReadAll());
+
+        // A journal that cannot be read just now is neither moved aside nor overwritten.
+        using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.False(journal.TryUpsert("e", "app", "while locked"));
+        Assert.True(journal.TryUpsert("e", "app", "after the lock"));
+        Assert.Equal(["d", "e"], journal.ReadAll().Select(item => item.Id));
     }
 
     [Fact]

@@ -103,4 +103,31 @@ public sealed class ModelReadinessTests
         Assert.Equal(ModelReadinessPhase.Cancelled, readiness.Current.Phase);
         Assert.False(File.Exists(models.PathFor(ModelTier.MediumEN)));
     }
+
+    [Fact]
+    public async Task DownloadFailingAfterTheCallerCancelled_EndsCancelled()
+    {
+        using var caller = new CancellationTokenSource();
+        var readiness = new ModelReadinessCoordinator(new FailsOnceCancelled(caller));
+
+        var result = await readiness.EnsureReadyAsync(ModelTier.MediumEN, caller.Token).WaitAsync(TimeSpan.FromSeconds(30));
+
+        Assert.Equal(ModelReadinessPhase.Cancelled, result.Phase);
+        Assert.Equal(ModelReadinessPhase.Cancelled, readiness.Current.Phase);
+    }
+
+    /// <summary>A repository whose download fails with a disk error after the caller has cancelled.</summary>
+    private sealed class FailsOnceCancelled(CancellationTokenSource caller) : IModelRepository
+    {
+        public bool EnsureVadModel() => true;
+        public Task<CytaNia.Engine.Models.ModelManifestEntry?> GetManifestEntryAsync(ModelTier tier, CancellationToken ct) =>
+            Task.FromResult<CytaNia.Engine.Models.ModelManifestEntry?>(new("ggml-medium.en.bin", 10, "00", "http://127.0.0.1/"));
+        public Task<bool> IsVerifiedAsync(CytaNia.Engine.Models.ModelManifestEntry entry, CancellationToken ct) => Task.FromResult(false);
+        public async Task DownloadAsync(CytaNia.Engine.Models.ModelManifestEntry entry, IProgress<CytaNia.Engine.Models.DownloadProgress> progress, CancellationToken ct)
+        {
+            await Task.Yield();
+            caller.Cancel();
+            throw new IOException("The disk is full.");
+        }
+    }
 }

@@ -281,7 +281,11 @@ namespace CytaNia.App.Services.Models
             }
             catch (Exception exception)
             {
-                return Publish(operation, Failed(tier, FriendlyFailure(exception)));
+                // A failure after cancellation was requested settles as Cancelled, which Publish
+                // accepts, so Current does not stay on the last progress state.
+                return Publish(operation, operation.Cancellation.IsCancellationRequested
+                    ? Cancelled(tier)
+                    : Failed(tier, FriendlyFailure(exception)));
             }
         }
 
