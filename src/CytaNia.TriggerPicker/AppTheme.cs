@@ -1,9 +1,7 @@
-using System.Windows;
-
 namespace CytaNia.TriggerPicker
 {
     /// <summary>
-    /// Three selectable color themes.
+    /// The selectable color themes; System follows the Windows setting.
     /// </summary>
     public enum AppTheme { Light, Dark, HighContrast, System }
 }
