@@ -119,8 +119,8 @@ public sealed class DictationEngine : IDisposable
     public void StartSession(bool attachMicrophone = true)
     {
         CancellationTokenSource sessionCts;
-        Thread? previousLoopThread = null;
-        Thread? previousDecodeThread = null;
+        Thread? rollbackLoopThread = null;
+        Thread? rollbackDecodeThread = null;
         CancellationTokenSource? rollbackCts = null; // non-null only when we must tear the attempt down
         ExceptionDispatchInfo? failure = null;       // microphone/thread-start exception
         lock (_stateGate)
@@ -167,8 +167,8 @@ public sealed class DictationEngine : IDisposable
             _cts?.Dispose();
             sessionCts = new CancellationTokenSource();
             _cts = sessionCts;
-            var loopThread = false;
-            var decodeThread = false;
+            var loopThreadStarted = false;
+            var decodeThreadStarted = false;
             try
             {
                 if (attachMicrophone)
@@ -181,9 +181,9 @@ public sealed class DictationEngine : IDisposable
                 _loopThread = new Thread(() => Loop(sessionCts.Token)) { IsBackground = true, Name = "cd-engine-loop" };
                 _decodeThread = new Thread(() => DecodeLoop(sessionCts.Token)) { IsBackground = true, Name = "cd-engine-decode" };
                 _loopThread.Start();
-                loopThread = true;
+                loopThreadStarted = true;
                 _decodeThread.Start();
-                decodeThread = true;
+                decodeThreadStarted = true;
             }
             catch (Exception exception)
             {
@@ -202,8 +202,8 @@ public sealed class DictationEngine : IDisposable
                 _flushDone = null; _stopTask = null;
                 sessionCts.Cancel();
                 SignalDecoder();
-                previousLoopThread = loopThread ? _loopThread : null;
-                previousDecodeThread = decodeThread ? _decodeThread : null;
+                rollbackLoopThread = loopThreadStarted ? _loopThread : null;
+                rollbackDecodeThread = decodeThreadStarted ? _decodeThread : null;
                 _loopThread = null; _decodeThread = null;
                 rollbackCts = sessionCts;
                 failure = ExceptionDispatchInfo.Capture(exception);
@@ -220,13 +220,13 @@ public sealed class DictationEngine : IDisposable
         // preserved and rethrown below.
         var joinTimeout = TimeSpan.FromMilliseconds(500);
         // The current thread is skipped, because a thread cannot wait for its own exit.
-        if (previousLoopThread is not null && !ReferenceEquals(previousLoopThread, Thread.CurrentThread))
+        if (rollbackLoopThread is not null && !ReferenceEquals(rollbackLoopThread, Thread.CurrentThread))
         {
-            previousLoopThread.Join(joinTimeout);
+            rollbackLoopThread.Join(joinTimeout);
         }
-        if (previousDecodeThread is not null && !ReferenceEquals(previousDecodeThread, Thread.CurrentThread))
+        if (rollbackDecodeThread is not null && !ReferenceEquals(rollbackDecodeThread, Thread.CurrentThread))
         {
-            previousDecodeThread.Join(joinTimeout);
+            rollbackDecodeThread.Join(joinTimeout);
         }
 
         lock (_stateGate)
@@ -305,8 +305,8 @@ public sealed class DictationEngine : IDisposable
 
     /// <summary>
     /// Suppress new speech starts until the near-end microphone loopback from a selected
-    /// system cue has traveled acoustically to the selected capture device. The exact end
-    /// of utterance-detection samples that existed before the cue are dropped on resume.
+    /// system cue has traveled acoustically to the selected capture device. An utterance that
+    /// starts afterwards never reaches back before that point, so the cue is not transcribed.
     /// </summary>
     public void SuppressCaptureFor(TimeSpan duration)
     {
@@ -326,8 +326,8 @@ public sealed class DictationEngine : IDisposable
         // model call at that point and cannot be interrupted.
         var completed = ReferenceEquals(await Task.WhenAny(flushed, Task.Delay(watchdog)).ConfigureAwait(false), flushed);
         var timedOut = !completed;
-        string? timedOutRecoveryText = null;
-        string? timedOutMessage = null;
+        string? recoveryText = null;
+        string? faultMessage = null;
         if (timedOut)
         {
             lock (_stateGate)
@@ -339,11 +339,11 @@ public sealed class DictationEngine : IDisposable
                 _jobs.Clear();
                 // A preview containing only whitespace counts as no recovery text, so the host
                 // gets null rather than blank words.
-                timedOutRecoveryText = string.IsNullOrWhiteSpace(_lastStablePreview) ? null : _lastStablePreview;
+                recoveryText = string.IsNullOrWhiteSpace(_lastStablePreview) ? null : _lastStablePreview;
             }
 
-            timedOutMessage = "Recognition took too long to finish. Your last stable words were preserved and the voice engine is restarting.";
-            EngineFault?.Invoke(timedOutMessage);
+            faultMessage = "Recognition took too long to finish. Your last stable words were preserved and the voice engine is restarting.";
+            EngineFault?.Invoke(faultMessage);
         }
         else
         {
@@ -355,8 +355,8 @@ public sealed class DictationEngine : IDisposable
                     // reported as not completed, and it carries the recovery text and fault
                     // message recorded by the decode worker.
                     completed = false;
-                    timedOutRecoveryText = _finalDecodeRecoveryText;
-                    timedOutMessage = _finalDecodeFault;
+                    recoveryText = _finalDecodeRecoveryText;
+                    faultMessage = _finalDecodeFault;
                 }
             }
         }
@@ -375,7 +375,7 @@ public sealed class DictationEngine : IDisposable
         }
 
         RaiseSessionStoppedOnce();
-        return new StopResult(Completed: completed, TimedOut: timedOut, timedOutRecoveryText, timedOutMessage);
+        return new StopResult(Completed: completed, TimedOut: timedOut, recoveryText, faultMessage);
     }
 
     // ---- audio callback ----------------------------------------------------
@@ -429,7 +429,7 @@ public sealed class DictationEngine : IDisposable
             var window = _ring.Read(from, total);
             var tail = _analyzeWindow!(window, SampleRate);
 
-            var needHallucinationFlush = false;
+            var finalQueued = false;
             var forceSelfStop = false;
             lock (_stateGate)
             {
@@ -489,7 +489,7 @@ public sealed class DictationEngine : IDisposable
                     if (endIdx - _utteranceStartIdx > (long)(0.2 * SampleRate))
                     {
                         QueueFinalLocked(_utteranceStartIdx, endIdx, _activeGeneration);
-                        needHallucinationFlush = true;
+                        finalQueued = true;
                     }
                     _inUtterance = false;
                     _lastQuietIdx = total;
@@ -514,7 +514,7 @@ public sealed class DictationEngine : IDisposable
                 }
             }
 
-            if (needHallucinationFlush)
+            if (finalQueued)
             {
                 ThinkingStarted?.Invoke();
             }

@@ -28,17 +28,17 @@ public static class CheckpointPlanner
             .OrderBy(item=>item.segment.End).ToArray();
         if(viable.Length==0)return null;
 
-        var deterministic=viable[^1];
+        var latest=viable[^1];
         var preferred=viable.Where(item=>EndsSentence(item.segment.Text)).LastOrDefault();
         // A sentence end wins only if it lies within 4 s of the latest viable end; otherwise the
         // latest end is used.
-        var selected=preferred is not null && deterministic.segment.End-preferred.segment.End<=SentencePreferenceWindow
-            ? preferred : deterministic;
+        var selected=preferred is not null && latest.segment.End-preferred.segment.End<=SentencePreferenceWindow
+            ? preferred : latest;
         // Every segment up to the chosen one is committed, including ones that failed the filter.
-        var skippedCount=selected.index+1;
-        var skipped=string.Concat(segments.Take(skippedCount).Select(s=>s.Text)).Trim();
+        var committedCount=selected.index+1;
+        var committedText=string.Concat(segments.Take(committedCount).Select(s=>s.Text)).Trim();
         // Returns null when the committed text is only whitespace.
-        return skipped.Length==0 ? null : new(selected.segment.End,skippedCount,skipped);
+        return committedText.Length==0 ? null : new(selected.segment.End,committedCount,committedText);
     }
 
     private static bool EndsSentence(string text)

@@ -28,8 +28,8 @@ public static class SeamDeduplicator
             var matches = true;
             for (var i = 0; i < count && matches; i++)
             {
-                var a = Normalize(previous[previous.Length - count + i]);
-                matches = a.Length > 0 && a == Normalize(next[i]);
+                var previousWord = Normalize(previous[previous.Length - count + i]);
+                matches = previousWord.Length > 0 && previousWord == Normalize(next[i]);
             }
             if (matches)
             {

@@ -104,7 +104,7 @@ public static class WhisperRuntime
     public static string LoadedBackend => RuntimeOptions.LoadedLibrary?.ToString() ?? "Unknown";
 
     /// <summary>
-    /// Snapshot of what is actually running, useful in diagnostics. RuntimeName is null
+    /// Snapshot of what is actually running, useful in diagnostics. DeviceName is null
     /// when the backend is not Vulkan or no adapter name could be determined.
     /// </summary>
     public static RuntimeReport DescribeRuntime()
@@ -119,11 +119,11 @@ public static class WhisperRuntime
         }
 
         var isVulkan = backend.Contains("Vulkan", StringComparison.OrdinalIgnoreCase);
-        string? runtimeName = isVulkan ? selected?.Name : null;
-        int? runtimeIndex = isVulkan ? selected?.Index : null;
+        string? deviceName = isVulkan ? selected?.Name : null;
+        int? deviceIndex = isVulkan ? selected?.Index : null;
 
         // Without a selected device name, fall back to the device reported in the native log.
-        if (runtimeName is null && isVulkan)
+        if (deviceName is null && isVulkan)
         {
             // Newest lines are searched first, so the most recent device message wins.
             foreach (var line in NativeLog.ToArray().Reverse())
@@ -145,8 +145,8 @@ public static class WhisperRuntime
                 }
 
                 // The name follows the matched phrase, not a logger prefix before it.
-                runtimeName = ExtractDeviceName(line[index..]);
-                if (runtimeName is not null)
+                deviceName = ExtractDeviceName(line[index..]);
+                if (deviceName is not null)
                 {
                     break;
                 }
@@ -163,7 +163,7 @@ public static class WhisperRuntime
             info = string.Empty;
         }
 
-        return new RuntimeReport(backend, runtimeName, runtimeIndex, info);
+        return new RuntimeReport(backend, deviceName, deviceIndex, info);
     }
 
     /// <summary>Native whisper/vulkan log lines captured since startup (bounded).</summary>
