@@ -12,7 +12,7 @@ namespace CytaNia.TriggerPicker.Controls;
 //  GraphicBase
 // -----------------------------------------------------------------------
 //  Host UserControls extend this and name the SelectableControls they
-//  contain with underscores (e.g. trigger1: Name="trigger_1").
+//  contain with underscores (e.g. Name="key_Escape").
 //
 //  This base locates those placeholders, remembers the control that the
 //  user picked, and reports the selection through SelectionChanged.
@@ -63,7 +63,7 @@ public abstract class GraphicBase : UserControl
 
         foreach (var c in found)
         {
-            // Names cannot contain dashes, so "left_ear_tip" is stored as "left-ear-tip";
+            // Names cannot contain dashes, so "key_Escape" is stored as "key-Escape";
             // SelectionEventArgs.Id uses the same mapping.
             var id = (c.Name ?? string.Empty).Replace('_', '-');
             if (!string.IsNullOrEmpty(id)) _byId[id] = c;
@@ -168,7 +168,7 @@ public abstract class GraphicBase : UserControl
     public sealed class SelectionEventArgs : EventArgs
     {
         public required SelectableControl Control { get; init; }
-        /// <summary>XAML name with underscores converted to dashes (e.g. "left-ear-tip").</summary>
+        /// <summary>XAML name with underscores converted to dashes (e.g. "key-Escape").</summary>
         public required string Id { get; init; }
         public string? Code { get; init; }
         public string? Display { get; init; }
