@@ -266,7 +266,7 @@ public partial class App : System.Windows.Application
         {
             _pill?.ShowError(m);
             if (m.Contains("free trial has ended", StringComparison.OrdinalIgnoreCase))
-                ShowSettingsSection(6);
+                ShowSettingsSection(SettingsWindow.LicenseSection);
         }));
         _pill = new PillWindow(Settings);
     }
@@ -465,25 +465,25 @@ public partial class App : System.Windows.Application
                 {
                     System.Threading.Thread.Sleep(150);
                     var fg = NativeMethods.GetForegroundWindow();
-                    NativeMethods.GetWindowThreadProcessId(fg, out var pid2);
-                    if (pid2 == pid) { sinkHwnd = fg; break; }
+                    NativeMethods.GetWindowThreadProcessId(fg, out var foregroundPid);
+                    if (foregroundPid == pid) { sinkHwnd = fg; break; }
                     // The foreground push is tried only on these three attempts, leaving time in
                     // between for the window to settle.
                     if (attempt is 8 or 16 or 24)
                     {
-                        var sink2 = NativeMethods.FindWindow(null, "CytaNia delivery check");
-                        if (sink2 != System.IntPtr.Zero)
+                        var sinkWindow = NativeMethods.FindWindow(null, "CytaNia delivery check");
+                        if (sinkWindow != System.IntPtr.Zero)
                         {
                             // Alt trick allows this process to take the foreground.
                             NativeMethods.INPUT[] alt =
                             [
-                                new() { type = 1u, U = new NativeMethods.InputUnion { ki = new NativeMethods.KEYBDINPUT { wVk = 0x12 } } },
-                                new() { type = 1u, U = new NativeMethods.InputUnion { ki = new NativeMethods.KEYBDINPUT { wVk = 0x12, dwFlags = 2u } } },
+                                new() { type = NativeMethods.InputKeyboard, U = new NativeMethods.InputUnion { ki = new NativeMethods.KEYBDINPUT { wVk = 0x12 } } },
+                                new() { type = NativeMethods.InputKeyboard, U = new NativeMethods.InputUnion { ki = new NativeMethods.KEYBDINPUT { wVk = 0x12, dwFlags = NativeMethods.KeyEventFlagKeyUp } } },
                             ];
                             // Alt is pressed and released. The second entry carries the key-up
                             // flag.
                             NativeMethods.SendInput(2u, alt, Marshal.SizeOf<NativeMethods.INPUT>());
-                            NativeMethods.SetForegroundWindow(sink2);
+                            NativeMethods.SetForegroundWindow(sinkWindow);
                         }
                     }
                 }
@@ -504,7 +504,7 @@ public partial class App : System.Windows.Application
                 var target = new CytaNia.App.Services.FocusTarget(
                     sinkHwnd, "CytaNia-sink", "", "",
                     CytaNia.App.Services.TargetClass.Standard,
-                    0u, (nint)0, 0L, 0u);
+                    0u, 0, 0L, 0u);
                 var delivery = new CytaNia.App.Services.DeliveryService(() => Triggers.MessageWindowHandle);
                 var result = delivery.BeginSession(target).Deliver("Delivery path verified — the quick brown fox, 1 2 3.");
                 System.Threading.Thread.Sleep(1200); // settle: clipboard restore
@@ -901,7 +901,7 @@ public partial class App : System.Windows.Application
             {
                 // Bounded to 18 seconds so a stuck session cannot keep the process alive after
                 // Quit.
-                await Session.StopForShutdownAsync(TimeSpan.FromSeconds(18));
+                await Session.StopForShutdownAsync(SessionShutdownSequence.GracefulStopTimeout);
             }
         }
         catch (System.Exception ex)

@@ -41,7 +41,7 @@ public sealed class DeliveryService
 
 /// <summary>
 /// One immutable capture plus one strict, case-sensitive backlog. Every caller
-/// that writes through this session is serialized by the same lock as ERASE.
+/// that writes through this session is serialized by the same lock as TryErase.
 /// </summary>
 public sealed class DeliverySession
 {
@@ -80,7 +80,7 @@ public sealed class DeliverySession
     }
 
     /// <summary>
-    /// Exact x-backspaces for one known CytaNia insert. A failed focus
+    /// Presses exactly that many backspaces to undo one known CytaNia insert. A failed focus
     /// proof leaves the caller to copy its recovery buffer; it never presses
     /// backspace in whatever comment, terminal, or editor happens to be focused.
     /// </summary>
@@ -110,8 +110,8 @@ public sealed class DeliverySession
         // through the clipboard or a key gesture.
         if (_target.Class == TargetClass.OwnApp)
         {
-            var own = _ownAppSinks.TryInsertDetailed(_target.Hwnd, payload);
-            if (own == OwnAppInsertResult.Inserted)
+            var ownAppResult = _ownAppSinks.TryInsertDetailed(_target.Hwnd, payload);
+            if (ownAppResult == OwnAppInsertResult.Inserted)
             {
                 _backlog = string.Empty;
                 _recoveryJournal?.TryRemove(_recoveryId);
@@ -120,7 +120,7 @@ public sealed class DeliverySession
             }
 
             return PreserveLocked(payload, DeliveryStatus.BlockedOnClipboard,
-                own == OwnAppInsertResult.NotRegistered
+                ownAppResult == OwnAppInsertResult.NotRegistered
                     ? "That CytaNia field is no longer available. Your dictated text is on the clipboard."
                     : "CytaNia is closing or the field is busy. Your dictated text is on the clipboard.");
         }

@@ -2,8 +2,8 @@ using CytaNia.Core.Settings;
 
 namespace CytaNia.App.Services;
 
-/// <summary>What, if anything, must happen before the chosen model tier can run dictation — the architecture's
-/// "plan download if missing": a present, valid file plans nothing; an absent one plans the fetch.</summary>
+/// <summary>What, if anything, must happen before the chosen model tier can run dictation:
+/// a present, valid file plans nothing; an absent one plans the fetch.</summary>
 /// <param name="Tier">The tier the readiness applies to.</param>
 /// <param name="NeedsDownload">True when no valid model file is present and a confirmed fetch is needed.</param>
 /// <param name="DownloadBytes">The artifact's size when fetching, else 0 — drives the confirmation's disclosure.</param>

@@ -169,15 +169,15 @@ public static class FocusTracker
 
     public static FocusTarget Capture()
     {
-        var diagnosticTarget = ForegroundWindow.Capture();
-        var hwnd = diagnosticTarget.WindowHandle;
+        var foreground = ForegroundWindow.Capture();
+        var hwnd = foreground.WindowHandle;
         if (hwnd == nint.Zero)
             return new FocusTarget(nint.Zero, "", "", "", TargetClass.Unknown, 0, 0, 0, 0);
 
-        var cls = NativeMethods.GetWindowClass(hwnd);
-        var focusedClass = diagnosticTarget.FocusedControl == nint.Zero
+        var windowClass = NativeMethods.GetWindowClass(hwnd);
+        var focusedClass = foreground.FocusedControl == nint.Zero
             ? string.Empty
-            : NativeMethods.GetWindowClass(diagnosticTarget.FocusedControl);
+            : NativeMethods.GetWindowClass(foreground.FocusedControl);
         var title = NativeMethods.GetWindowTitle(hwnd);
         var process = "";
         long startTicks = 0;
@@ -185,24 +185,24 @@ public static class FocusTracker
         {
             // The start time is captured here so IsTargetValid can later detect a different
             // process reusing the same id.
-            if (diagnosticTarget.ProcessId != 0)
+            if (foreground.ProcessId != 0)
             {
-                using var p = Process.GetProcessById(unchecked((int)diagnosticTarget.ProcessId));
+                using var p = Process.GetProcessById(unchecked((int)foreground.ProcessId));
                 process = p.ProcessName;
                 startTicks = p.StartTime.ToUniversalTime().Ticks;
             }
         }
         catch (System.Exception) { }
 
-        var cls2 = TargetClass.Standard;
+        var targetClass = TargetClass.Standard;
         // Our own window is classed first so it is never treated as a terminal or edit field.
-        if (diagnosticTarget.ProcessId == (uint)Environment.ProcessId) cls2 = TargetClass.OwnApp;
-        else if (TerminalProcesses.Contains(process) || cls.Contains("CASCADIA", StringComparison.OrdinalIgnoreCase)
-                                                     || cls.Contains("ConsoleWindow", StringComparison.OrdinalIgnoreCase))
-            cls2 = TargetClass.Terminal;
-        else if (focusedClass.Equals("Edit", StringComparison.OrdinalIgnoreCase)) cls2 = TargetClass.SingleLineField;
+        if (foreground.ProcessId == (uint)Environment.ProcessId) targetClass = TargetClass.OwnApp;
+        else if (TerminalProcesses.Contains(process) || windowClass.Contains("CASCADIA", StringComparison.OrdinalIgnoreCase)
+                                                     || windowClass.Contains("ConsoleWindow", StringComparison.OrdinalIgnoreCase))
+            targetClass = TargetClass.Terminal;
+        else if (focusedClass.Equals("Edit", StringComparison.OrdinalIgnoreCase)) targetClass = TargetClass.SingleLineField;
         var threadId = NativeMethods.GetWindowThreadProcessId(hwnd, out _);
-        return new FocusTarget(hwnd, process, cls, title, cls2, diagnosticTarget.ProcessId,
-            diagnosticTarget.FocusedControl, startTicks, threadId);
+        return new FocusTarget(hwnd, process, windowClass, title, targetClass, foreground.ProcessId,
+            foreground.FocusedControl, startTicks, threadId);
     }
 }

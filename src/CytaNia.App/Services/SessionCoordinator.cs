@@ -832,7 +832,7 @@ public sealed class SessionCoordinator : IDisposable
         _interpreter.NotifyStoppedExternally();
         // The default total budget is 18 s. One absolute deadline is shared by every wait below,
         // so chained waits never add up beyond it.
-        var deadline = DateTimeOffset.UtcNow + (timeout ?? TimeSpan.FromSeconds(18));
+        var deadline = DateTimeOffset.UtcNow + (timeout ?? SessionShutdownSequence.GracefulStopTimeout);
         // Two separate requests close the narrow window before CompleteStop acknowledges a stop
         // that was already running. The second request never extends the shared deadline.
         var firstStop = RequestStopAsync(cancelQueuedStart: true, reason: "shutdown");

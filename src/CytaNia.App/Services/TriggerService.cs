@@ -212,8 +212,8 @@ public sealed class TriggerService : IDisposable
         if (mouseHook != 0) UnhookWindowsHookEx(mouseHook);
         if (deviceNotification != 0) UnregisterDeviceNotification(deviceNotification);
         if (sessionWindow != 0) WTSUnRegisterSessionNotification(sessionWindow);
-        var own = Interlocked.Exchange(ref _window, 0);
-        if (own != 0) NativeMethods.DestroyWindow(own);
+        var ownWindow = Interlocked.Exchange(ref _window, 0);
+        if (ownWindow != 0) NativeMethods.DestroyWindow(ownWindow);
     }
 
     private static nint RegisterAudioCaptureNotification(nint window)

@@ -225,17 +225,17 @@ public partial class OnboardingWindow : Window
         TryDownloadProgress.Visibility = downloading ? Visibility.Visible : Visibility.Collapsed;
         // The percentage is left at 0 while the total size is unknown, which avoids dividing by
         // zero. For example, 512 MB done of 2 GB gives 25.
-        var fraction = snapshot.BytesTotal > 0
+        var percentDone = snapshot.BytesTotal > 0
             ? snapshot.BytesDone * 100.0 / snapshot.BytesTotal
             : 0;
-        WelcomeDownloadProgress.Value = fraction;
-        TryDownloadProgress.Value = fraction;
+        WelcomeDownloadProgress.Value = percentDone;
+        TryDownloadProgress.Value = percentDone;
         WelcomeDownloadPercent.Visibility = downloading ? Visibility.Visible : Visibility.Collapsed;
         TryDownloadPercent.Visibility = downloading ? Visibility.Visible : Visibility.Collapsed;
         if (downloading)
         {
             var percent = snapshot.BytesTotal > 0
-                ? $"{fraction:F0}% · {FormatBytes(snapshot.BytesDone)} of {FormatBytes(snapshot.BytesTotal)}"
+                ? $"{percentDone:F0}% · {FormatBytes(snapshot.BytesDone)} of {FormatBytes(snapshot.BytesTotal)}"
                 : "Download starting…";
             WelcomeDownloadPercent.Text = percent;
             TryDownloadPercent.Text = percent;
